@@ -6,7 +6,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using Resto.Framework.Common.Print.Tags.Xml;
 using System;

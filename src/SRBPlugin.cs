@@ -9,7 +9,6 @@ using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 
 namespace LormeDor.Plugin.Front.SRB
@@ -92,6 +91,7 @@ namespace LormeDor.Plugin.Front.SRB
         }
         public void Dispose()
         {
+           _subscriptions.Dispose();
            PluginContext.Log.Info("Disposing plugin");
         }
     }

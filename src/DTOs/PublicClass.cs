@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Organization;
 using LormeDor.Plugin.Front.SRB.Properties;
 
