@@ -22,6 +22,10 @@ namespace LormeDor.Plugin.Front.SRB {
     public static class Helpers {
         private static readonly string _codePCT = "11001010";
         private static readonly ICredentials _credentials = PluginContext.Operations.AuthenticateByPin("YOUR_PIN");
+        /// <summary>
+        /// Guards the fields below, which print, close and delete events change from different threads.
+        /// </summary>
+        private static readonly object _lock = new object();
 
         /// <summary>
         /// Invoices registered at print time, kept by order id until AddExternalDataToOrder stores
@@ -42,11 +46,14 @@ namespace LormeDor.Plugin.Front.SRB {
         /// <summary>
         /// Builds the receipt block: caption, configured lines before, invoice number as text and
         /// as QR code, configured lines after, then a page cut. Registering the sale is part of
-        /// building it, so each call sends a new invoice. Returns null on any error.
+        /// building it, so each call sends a new invoice. Returns null on any error, an invoice
+        /// that SRB did not register included.
         /// </summary>
         public static XElement[] MakeQr(IOrder order, string qrText) {
             try {
                 string invoiceNumber = GetInvoiceNumber(order);
+                if(invoiceNumber == null)
+                    return null;
                 List<XElement> qr = new List<XElement>();
 
                 // Only sizes 0 and 1 add the caption; any other value adds no caption and shows a
@@ -84,15 +91,18 @@ namespace LormeDor.Plugin.Front.SRB {
         public static void DeleteOrder(IOrder order) {
             // Reentry guard: a second delete event for the same order while this one is still
             // running, or one for an order already refunded in this cafe session, returns at once.
-            if(_deletedOrderId == order.Id || _refundedOrders.Contains(order.Id))
-                return;
-            _deletedOrderId = order.Id;
+            lock(_lock) {
+                if(_deletedOrderId == order.Id || _refundedOrders.Contains(order.Id))
+                    return;
+                _deletedOrderId = order.Id;
+            }
             try {
                 Thread.Sleep(5000);
                 // Checked again after the wait, because another delete event for the same order
                 // may have sent the refund during the five seconds.
-                if(_refundedOrders.Contains(order.Id))
-                    return;
+                lock(_lock)
+                    if(_refundedOrders.Contains(order.Id))
+                        return;
                 string orderExternalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order.Id, "SRB");
                 if(!string.IsNullOrEmpty(orderExternalData)) {
                     RequestToSrbDTO dto = JsonConvert.DeserializeObject<RequestToSrbDTO>(orderExternalData);
@@ -107,13 +117,16 @@ namespace LormeDor.Plugin.Front.SRB {
                     // sale.
                     dto.InvoiceType = 2;
                     PluginContext.Log.Info($"Send refund for order #{order.Number}");
-                    SendInvoice(order, dto);
+                    // A refund that failed is not marked, so the next delete event sends it again.
+                    if(SendInvoice(order, dto) == null)
+                        return;
 
                     bool repeat = false;
                     do {
                         repeat = false;
                         try {
-                            _refundedOrders.Add(order.Id);
+                            lock(_lock)
+                                _refundedOrders.Add(order.Id);
                         }
                         catch(EntityNotFoundException) {
                             Thread.Sleep(10000);
@@ -137,14 +150,15 @@ namespace LormeDor.Plugin.Front.SRB {
             finally {
                 // Cleared in every case, so later delete events for this order are not blocked by
                 // the guard.
-                _deletedOrderId = Guid.Empty;
+                lock(_lock)
+                    _deletedOrderId = Guid.Empty;
             }
         }
 
         /// <summary>
         /// Registers the order as a sale (InvoiceType 1) and returns the invoice number from the
-        /// response, or null on error. The request is also kept in _sendedInvoices so it can be
-        /// stored on the order when the order closes.
+        /// response, or null on error. A registered request is also kept in _sendedInvoices so it
+        /// can be stored on the order when the order closes.
         /// </summary>
         public static string GetInvoiceNumber(IOrder order) {
             try {
@@ -169,7 +183,9 @@ namespace LormeDor.Plugin.Front.SRB {
                 };
 
                 string srbId = SendInvoice(order, objInvoice);
-                _sendedInvoices[order.Id] = objInvoice;
+                if(srbId != null)
+                    lock(_lock)
+                        _sendedInvoices[order.Id] = objInvoice;
 
                 return srbId;
             }
@@ -188,16 +204,16 @@ namespace LormeDor.Plugin.Front.SRB {
             try {
                 PluginContext.Log.Info($"Request body {JsonConvert.SerializeObject(objInvoice)}");
                 PluginContext.Log.Info($"Order prices from iiko\nResultSum: {order.ResultSum}\tFullSum: {order.FullSum}");
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
 
                 StringContent content = new StringContent(JsonConvert.SerializeObject(objInvoice), UTF8Encoding.UTF8, "application/json");
 
-                var response = httpClient.PostAsync($"{AppSettings.Default.urlEndPoint}", content).Result;
+                using var response = httpClient.PostAsync($"{AppSettings.Default.urlEndPoint}", content).Result;
 
                 PluginContext.Log.Info($"Response:\n{response.Content.ReadAsStringAsync().Result}");
                 PluginContext.Log.Info($"Order prices from iiko\nResultSum: {order.ResultSum}\tFullSum: {order.FullSum}");
                 // The body is read a second time here after being logged above.
-                StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
+                using StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
                 string result = sr.ReadToEnd();
                 ResponseSRB objResponseSRB = JsonConvert.DeserializeObject<ResponseSRB>(result);
                 PluginContext.Operations.AddOrderExternalData("srb_invoice", objResponseSRB.SrbInvoceId, order, PluginContext.Operations.AuthenticateByPin("YOUR_PIN"));
@@ -425,9 +441,11 @@ namespace LormeDor.Plugin.Front.SRB {
             bool repeat = false;
             // Same reentry guard as in DeleteOrder: repeated close events for the order being
             // processed are ignored until it finishes.
-            if(_closedOrderId == order.Id)
-                return;
-            _closedOrderId = order.Id;
+            lock(_lock) {
+                if(_closedOrderId == order.Id)
+                    return;
+                _closedOrderId = order.Id;
+            }
             // The five second wait comes before the order is read again by id, so the retries
             // below work on its latest state.
             Thread.Sleep(5000);
@@ -437,7 +455,11 @@ namespace LormeDor.Plugin.Front.SRB {
                     // Only orders whose invoice was registered by GetInvoiceNumber in this session
                     // get external data; the entry is removed once written, so each invoice is
                     // stored once.
-                    if(_sendedInvoices.TryGetValue(order.Id, out RequestToSrbDTO resp)) {
+                    RequestToSrbDTO resp;
+                    bool sended;
+                    lock(_lock)
+                        sended = _sendedInvoices.TryGetValue(order.Id, out resp);
+                    if(sended) {
                         order = PluginContext.Operations.GetOrderById(order.Id);
                         // An existing "SRB" entry is deleted before the new one is added, and the
                         // order is read again after the delete so the add is applied to its
@@ -448,7 +470,8 @@ namespace LormeDor.Plugin.Front.SRB {
                         }
                         PluginContext.Operations.AddOrderExternalData("SRB", JsonConvert.SerializeObject(resp), order, _credentials);
                         PluginContext.Log.Info($"Added external data to order #{order.Number}({order.Id})");
-                        _sendedInvoices.Remove(order.Id);
+                        lock(_lock)
+                            _sendedInvoices.Remove(order.Id);
                     }
                 }
                 catch(EntityModifiedException) {
@@ -467,7 +490,8 @@ namespace LormeDor.Plugin.Front.SRB {
                 }
             } while(repeat);
             // Reset only after the loop, so the guard covers every retry.
-            _closedOrderId = Guid.Empty;
+            lock(_lock)
+                _closedOrderId = Guid.Empty;
         }
 
         /// <summary>
@@ -475,8 +499,10 @@ namespace LormeDor.Plugin.Front.SRB {
         /// only and are emptied when it closes.
         /// </summary>
         internal static void CafeSessionClosing(IReceiptPrinter printer, IViewManager manager) {
-            _refundedOrders.Clear();
-            _sendedInvoices.Clear();
+            lock(_lock) {
+                _refundedOrders.Clear();
+                _sendedInvoices.Clear();
+            }
         }
     }
 }

@@ -66,7 +66,7 @@ namespace LormeDor.Plugin.Front.SRB
                 PluginContext.Log.Info($"AddQrToBill");
                 var result = new CashCheque();
                 var order = PluginContext.Operations.TryGetOrderById(guid);
-                var tableID = order.Tables.FirstOrDefault().Id;
+                var tableID = order.Tables.FirstOrDefault()?.Id;
                 // The QR content is wrapped in a single "doc" root element so that AfterCheque
                 // receives one element.
                 var newElem = new XElement("doc");
@@ -92,6 +92,8 @@ namespace LormeDor.Plugin.Front.SRB
         public void Dispose()
         {
            _subscriptions.Dispose();
+           AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+           TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
            PluginContext.Log.Info("Disposing plugin");
         }
     }

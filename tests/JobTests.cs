@@ -22,7 +22,8 @@ namespace LormeDor.Plugin.Front.SRB.Tests
     /// </summary>
     public sealed class JobTests : IDisposable
     {
-        private static readonly SalesInvoiceService Service = new SalesInvoiceService(AppSettings.Default.urlEndPoint);
+        private static readonly string SrbUrl = AppSettings.Default.urlEndPoint, SrbDownUrl = "http://localhost:1/SalesInvoiceService";
+        private static readonly SalesInvoiceService Service = new SalesInvoiceService(SrbUrl);
         private static int _lastOrderNumber = 100;
 
         private readonly FrontHost _host = new FrontHost("Test Cafe", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
@@ -32,6 +33,7 @@ namespace LormeDor.Plugin.Front.SRB.Tests
         public JobTests()
         {
             AppSettings.Default.qrTextSize = 1;
+            AppSettings.Default.urlEndPoint = SrbUrl;
             _plugin = new SRBPlugin();
             var burger = new ProductItem { Name = "Burger", Price = 200, Amount = 2, TaxPercent = 13 };
             burger.Modifiers.Add(new ModifierItem { Name = "Cheese", Price = 50, TaxPercent = 13 });
@@ -63,25 +65,38 @@ namespace LormeDor.Plugin.Front.SRB.Tests
             ((IAsyncResult)task).AsyncWaitHandle.WaitOne();
         }
 
+        private int UnobservedTaskFaultsLogged()
+        {
+            LeaveFaultedTask();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            lock(_host.LogLines)
+                return _host.LogLines.Count(line => line.StartsWith("ERROR Unobserver exception in task scheduler") && line.Contains("never observed"));
+        }
+
         [Fact]
         public void PluginStartsLogsUnobservedTaskFaultsAndStops()
         {
             Assert.Contains("INFO Initializing SRBPlugin", _host.LogLines);
 
-            LeaveFaultedTask();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            lock(_host.LogLines)
-                Assert.Contains(_host.LogLines, line => line.StartsWith("ERROR Unobserver exception in task scheduler") && line.Contains("never observed"));
+            int logged = UnobservedTaskFaultsLogged();
+            Assert.NotEqual(0, logged);
 
             _plugin.Dispose();
             Assert.Contains("INFO Disposing plugin", _host.LogLines);
             Assert.Empty(_host.PrintCashCheque(_order.Id));
+            Assert.Equal(logged, UnobservedTaskFaultsLogged());
         }
 
         [Fact]
         public void PrintedChequeCarriesTheSaleRegisteredWithSrb()
         {
+            // A delivery order has no table; with the SRB service down the cheque gets no invoice block.
+            _order.Delivery = true;
+            AppSettings.Default.urlEndPoint = SrbDownUrl;
+            Assert.Equal("<doc />", _host.PrintCashCheque(_order.Id).Single().AfterCheque.ToString());
+            AppSettings.Default.urlEndPoint = SrbUrl;
+
             var cheque = Assert.Single(_host.PrintCashCheque(_order.Id));
 
             var sale = Assert.Single(Requests(_order, 1));
@@ -124,6 +139,13 @@ namespace LormeDor.Plugin.Front.SRB.Tests
         [Fact]
         public void ClosedOrderHoldsItsRegisteredSale()
         {
+            // A sale that the SRB service did not register is not stored.
+            AppSettings.Default.urlEndPoint = SrbDownUrl;
+            _host.PrintCashCheque(_order.Id);
+            AppSettings.Default.urlEndPoint = SrbUrl;
+            _host.CloseOrder(_order.Id);
+            Assert.False(_host.GetOrderExternalData(_order.Id).ContainsKey("SRB"));
+
             _host.PrintCashCheque(_order.Id);
             _host.CloseOrder(_order.Id);
 
@@ -138,6 +160,10 @@ namespace LormeDor.Plugin.Front.SRB.Tests
         {
             _host.PrintCashCheque(_order.Id);
             _host.CloseOrder(_order.Id);
+            // A refund that fails while the SRB service is down is sent again at the next delete event.
+            AppSettings.Default.urlEndPoint = SrbDownUrl;
+            _host.DeleteOrder(_order.Id);
+            AppSettings.Default.urlEndPoint = SrbUrl;
             _host.DeleteOrder(_order.Id);
             _host.DeleteOrder(_order.Id);
 

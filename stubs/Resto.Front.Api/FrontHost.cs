@@ -131,7 +131,9 @@ namespace Resto.Front.Api.InMemory
         public Guid Id { get; } = Guid.NewGuid();
         public int Number { get; set; }
         public OrderStatus Status { get; internal set; }
-        public IReadOnlyList<ITable> Tables { get; } = new ITable[] { new Table() };
+        /// <summary>A delivery or takeaway order has no table.</summary>
+        public bool Delivery { get; set; }
+        public IReadOnlyList<ITable> Tables => Delivery ? new ITable[0] : new ITable[] { _table };
         public List<ProductItem> Products { get; } = new List<ProductItem>();
         public List<CompoundItem> Compounds { get; } = new List<CompoundItem>();
         public List<ServiceItem> Services { get; } = new List<ServiceItem>();
@@ -143,6 +145,8 @@ namespace Resto.Front.Api.InMemory
             + Compounds.Where(c => !c.Deleted).Sum(c => Sum(new[] { c.Primary, c.Secondary }.Where(x => x != null)) + Sum(c.Modifiers))
             + Sum(Services);
         public decimal FullSum => ResultSum;
+
+        private readonly ITable _table = new Table();
 
         private static decimal Sum(IEnumerable<OrderEntry> entries) => entries.Where(e => !e.Deleted).Sum(e => e.ResultSum);
 
