@@ -208,7 +208,7 @@ namespace LormeDor.Plugin.Front.SRB {
 
                 StringContent content = new StringContent(JsonConvert.SerializeObject(objInvoice), UTF8Encoding.UTF8, "application/json");
 
-                using var response = httpClient.PostAsync($"{AppSettings.Default.urlEndPoint}", content).Result;
+                using var response = httpClient.PostAsync(AppSettings.Default.urlEndPoint, content).Result;
 
                 PluginContext.Log.Info($"Response:\n{response.Content.ReadAsStringAsync().Result}");
                 PluginContext.Log.Info($"Order prices from iiko\nResultSum: {order.ResultSum}\tFullSum: {order.FullSum}");

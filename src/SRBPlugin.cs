@@ -51,7 +51,7 @@ namespace LormeDor.Plugin.Front.SRB
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error($"{string.Format("{0}", (object)ex)}");
+                PluginContext.Log.Error($"{ex}");
             }
         }
 
@@ -63,7 +63,7 @@ namespace LormeDor.Plugin.Front.SRB
         {
             try
             {
-                PluginContext.Log.Info($"AddQrToBill");
+                PluginContext.Log.Info("AddQrToBill");
                 var result = new CashCheque();
                 var order = PluginContext.Operations.TryGetOrderById(guid);
                 var tableID = order.Tables.FirstOrDefault()?.Id;
@@ -83,7 +83,7 @@ namespace LormeDor.Plugin.Front.SRB
 
         private  void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {
-            PluginContext.Log.Error($"Unobserver exception in task scheduler", e.Exception);
+            PluginContext.Log.Error("Unobserver exception in task scheduler", e.Exception);
         }
         private  void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
