@@ -415,19 +415,19 @@ namespace LormeDor.Plugin.Front.SRB {
         /// Font sizes 0 to 2 are accepted; a line with any other size is left out and a warning is
         /// logged.
         /// </summary>
-        private static List<XElement> MakeTextLinesQr(List<ChequeLine> ChequeLines) {
+        private static List<XElement> MakeTextLinesQr(List<ChequeLine> chequeLines) {
             List<XElement> lstChequeLines = new List<XElement>();
 
-            foreach(var ChequeLine in ChequeLines) {
-                switch(ChequeLine.FontSize) {
+            foreach(var chequeLine in chequeLines) {
+                switch(chequeLine.FontSize) {
                     case (0):
-                        lstChequeLines.Add(new Center(new F0(ChequeLine.Text)));
+                        lstChequeLines.Add(new Center(new F0(chequeLine.Text)));
                         break;
                     case (1):
-                        lstChequeLines.Add(new Center(new F1(ChequeLine.Text)));
+                        lstChequeLines.Add(new Center(new F1(chequeLine.Text)));
                         break;
                     case (2):
-                        lstChequeLines.Add(new Center(new F2(ChequeLine.Text)));
+                        lstChequeLines.Add(new Center(new F2(chequeLine.Text)));
                         break;
                     default:
                         PluginContext.Log.Warn("The font size in the configuration must be 0, 1 or 2. Check the checks configuration file");
