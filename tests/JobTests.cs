@@ -59,17 +59,21 @@ namespace LormeDor.Plugin.Front.SRB.Tests
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void LeaveFaultedTask()
+        private static WeakReference LeaveFaultedTask()
         {
             var task = Task.Run(() => throw new InvalidOperationException("never observed"));
             ((IAsyncResult)task).AsyncWaitHandle.WaitOne();
+            return new WeakReference(task);
         }
 
         private int UnobservedTaskFaultsLogged()
         {
-            LeaveFaultedTask();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
+            // The fault is reported when the task is collected; the thread pool may hold it briefly.
+            var task = LeaveFaultedTask();
+            do {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            } while(task.IsAlive);
             lock(_host.LogLines)
                 return _host.LogLines.Count(line => line.StartsWith("ERROR Unobserver exception in task scheduler") && line.Contains("never observed"));
         }
