@@ -455,10 +455,10 @@ namespace LormeDor.Plugin.Front.SRB {
                     // Only orders whose invoice was registered by GetInvoiceNumber in this session
                     // get external data; the entry is removed once written, so each invoice is
                     // stored once.
-                    RequestToSrbDTO resp;
+                    RequestToSrbDTO invoice;
                     bool sended;
                     lock(_lock)
-                        sended = _sendedInvoices.TryGetValue(order.Id, out resp);
+                        sended = _sendedInvoices.TryGetValue(order.Id, out invoice);
                     if(sended) {
                         order = PluginContext.Operations.GetOrderById(order.Id);
                         // An existing "SRB" entry is deleted before the new one is added, and the
@@ -468,7 +468,7 @@ namespace LormeDor.Plugin.Front.SRB {
                             PluginContext.Operations.DeleteOrderExternalData("SRB", order, _credentials);
                             order = PluginContext.Operations.GetOrderById(order.Id);
                         }
-                        PluginContext.Operations.AddOrderExternalData("SRB", JsonConvert.SerializeObject(resp), order, _credentials);
+                        PluginContext.Operations.AddOrderExternalData("SRB", JsonConvert.SerializeObject(invoice), order, _credentials);
                         PluginContext.Log.Info($"Added external data to order #{order.Number}({order.Id})");
                         lock(_lock)
                             _sendedInvoices.Remove(order.Id);
